@@ -1,0 +1,58 @@
+namespace RENSAREN.Net.BIDHASP.Core;
+
+using System;
+using System.Text;
+
+/// <summary>
+/// Request/response handler: decodes P from the frame, runs Function, and sends R back under the
+/// same MessageType.
+/// </summary>
+public abstract class AtomicTransactionBase<P, R> : IAtomicTransaction
+{
+    public string Name { get; }
+    public ushort MessageType { get; }
+    public BIDCommunicationsUnitBase UnitBase { get; private set; }
+
+    public abstract R Function(P parameters);
+
+    public AtomicTransactionBase(ushort messageType, string name)
+    {
+        MessageType = messageType;
+        Name = name;
+    }
+
+    /// <summary>
+    /// The reply style follows the request: string requests get JSON replies and binary requests
+    /// get binary replies.
+    /// </summary>
+    public void Respond(BIDCommunicationsUnitBase unitBase, TransactedData transactedData)
+    {
+        DataReceiver<P>? incommingMessage = null;
+        DataSender<R>? outGoingMessage = null;
+
+        if (transactedData.BasicDataType == BasicDataType.String)
+        {
+            Byte[]? bytes = transactedData.Data;
+            String? stringInfo = Encoding.UTF8.GetString(bytes);
+
+            // The receiver is built from this transaction's MessageType rather than from the
+            // frame's, which is the same value after the lookup.
+            incommingMessage = new DataReceiver<P>(new ReceiveStringEventArgs(transactedData.Id, MessageType, transactedData.DetailedDataType, stringInfo));
+            outGoingMessage = new DataSender<R>(unitBase, ObjectCommunicationStyle.JSON);
+        }
+        else if (transactedData.BasicDataType == BasicDataType.Binary)
+        {
+            incommingMessage = new DataReceiver<P>(new ReceiveBinaryEventArgs(transactedData.Id, MessageType, transactedData.DetailedDataType, transactedData.Data));
+            outGoingMessage = new DataSender<R>(unitBase, ObjectCommunicationStyle.Binary);
+        }
+        else
+        {
+            throw new InvalidOperationException("The BasicDataType value is not in a valid state: " + transactedData.BasicDataType.ToString());
+        }
+
+        // Call the derived class function.
+        var response = Function(incommingMessage.Data!);
+        // A null response is passed on to the sender as is.
+        outGoingMessage.Send(MessageType, response!);
+    }
+}

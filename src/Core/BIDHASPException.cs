@@ -1,0 +1,4 @@
+namespace RENSAREN.Net.BIDHASP.Core
+{
+
+}

@@ -1,0 +1,6 @@
+using System.Text.Json.Serialization;
+
+namespace RENSAREN.Net.BIDHASP.Core
+{
+
+}

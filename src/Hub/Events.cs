@@ -1,0 +1,4 @@
+namespace RENSAREN.Net.BIDHASP.Hub
+{
+    public delegate void SpokeWorkflowEventHandler(object sender, SpokeWorkflowEventArgs e);
+}
