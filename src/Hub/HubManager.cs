@@ -538,11 +538,6 @@ namespace RENSAREN.Net.BIDHASP.Hub
                     WorkflowEvent(spokeUnit, SpokeWorkflowEventType.REGISTER_ATOMIC_TXN);
                 }
 
-                // The channel starts before the Id is set to -2 and the handlers are attached
-                // below, so a message arriving in between can be missed or seen with the spoke's
-                // earlier id.
-                APIConfigurationManager.EstablishCommunicationsChannelFromSocket(owner: this, socket: clientSocket, bidCommunicationUnit: spokeUnit);
-
                 lock (SpokeUnits)
                 {
                     // The CONNECTED event is raised while the list lock is held, so a handler that
@@ -558,6 +553,9 @@ namespace RENSAREN.Net.BIDHASP.Hub
                     // The Hub will thereafter forward to HubManager's OnReceive* methods, as part of the spoke-to-hub communication loop.
                     // assign a proper Id etc by setting up to receive the first message.
 
+                    // The channel starts only now that the Id is -2 and the handlers are attached,
+                    // so the spoke's first message cannot arrive before them.
+                    APIConfigurationManager.EstablishCommunicationsChannelFromSocket(owner: this, socket: clientSocket, bidCommunicationUnit: spokeUnit);
                 }
 
             }
