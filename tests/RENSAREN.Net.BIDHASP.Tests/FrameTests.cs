@@ -28,4 +28,14 @@ public class FrameTests
                      (received.Id, received.MessageType, received.BasicDataType, received.DetailedDataType, received.PacketSize));
         Assert.Equal(sent.Data, received.Data);
     }
+
+    [Fact]
+    public void ReceiverRefusesAWrongTypeOrLength()
+    {
+        ReceiveBinaryEventArgs int32 = new(1, 7, DetailedDataType.Int32, BitConverter.GetBytes(5));
+
+        Assert.Equal(5, new DataReceiver<int>(int32).Data);
+        Assert.Throws<InvalidOperationException>(() => new DataReceiver<long>(int32));
+        Assert.Throws<InvalidOperationException>(() => new DataReceiver<int>(new ReceiveBinaryEventArgs(1, 7, DetailedDataType.Int32, new byte[2])));
+    }
 }

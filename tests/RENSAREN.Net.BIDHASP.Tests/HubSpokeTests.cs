@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using RENSAREN.Net.BIDHASP.Core;
 using Xunit;
 
@@ -10,9 +11,57 @@ using RENSAREN.Net.BIDHASP.Spoke;
 
 public class HubSpokeTests
 {
-    private sealed class Upper() : AtomicTransactionBase<string, string>(100, "upper")
+    internal sealed class Upper(ushort messageType = 100) : AtomicTransactionBase<string, string>(messageType, "upper")
     {
         public override string Function(string parameters) => parameters.ToUpperInvariant();
+    }
+
+    private sealed class Mirror() : AtomicTransactionBase<Point, Point>(101, "mirror")
+    {
+        public override Point Function(Point parameters) => new() { X = parameters.Y, Y = parameters.X };
+    }
+
+    private sealed class NotATransaction : List<int>, IAtomicTransaction
+    {
+        public string Name => "not a transaction";
+        public ushort MessageType => 9;
+        public void Respond(BIDCommunicationsUnitBase unitBase, TransactedData transactedData) { }
+    }
+
+    [Fact]
+    public void HubStartsOnTheConfiguredPortAndStopClosesEverySpoke()
+    {
+        int savedPort = APIConfigurationManager.Port;
+        TextReader savedIn = Console.In;
+        int port = Loopback.FreePort();
+        APIConfigurationManager.Port = port;
+        try
+        {
+            HubManager hub = new();
+            ConcurrentQueue<Spoke> disconnected = new();
+            hub.SpokeWorkflowEvent += (sender, e) =>
+            {
+                if (e.EventType == SpokeWorkflowEventType.DISCONNECTED) disconnected.Enqueue(e.Spoke);
+            };
+            hub.Start();
+            new SpokeManager().Connect();
+            hub.ConnectSpoke();
+
+            Console.SetIn(new StringReader(Environment.NewLine));
+            hub.WaitForExitOnConsole();
+            hub.Stop();
+            hub.WaitForListeningSocketClose();
+
+            Assert.Empty(hub.SpokeUnits);
+            Assert.Equal(2, disconnected.Distinct().Count());
+            using Socket late = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Assert.Throws<SocketException>(() => late.Connect(IPAddress.Loopback, port));
+        }
+        finally
+        {
+            APIConfigurationManager.Port = savedPort;
+            Console.SetIn(savedIn);
+        }
     }
 
     [Fact]
@@ -40,13 +89,133 @@ public class HubSpokeTests
             Assert.Equal(
                 [SpokeWorkflowEventType.NEW, SpokeWorkflowEventType.REGISTER_ATOMIC_TXN, SpokeWorkflowEventType.CONNECTED, SpokeWorkflowEventType.ASSIGNED_ID],
                 workflow.Take(4));
-            // Diagnostics of the units reach their managers.
-            Assert.Contains(hubMessages, m => m.Contains("ASSIGNED_ID"));
+            // The units' diagnostics reach their managers.
+            Assert.Contains(hubMessages, m => m.Contains("Spoke") && m.Contains("Changed state to Connected"));
             Assert.Contains(spokeMessages, m => m.Contains("Changed state to Connected"));
         }
         finally
         {
             hub.Stop();
         }
+    }
+
+    [Fact]
+    public void ASlowWorkflowHandlerDoesNotLoseTheNameRequest()
+    {
+        // The NEW handler outlasts the spoke's settle time, so its name request is already waiting
+        // when the hub starts the channel.
+        HubManager hub = Loopback.StartHub(h => h.SpokeWorkflowEvent += (sender, e) =>
+        {
+            if (e.EventType == SpokeWorkflowEventType.NEW) Thread.Sleep(1000);
+        });
+        try
+        {
+            Assert.Equal(1, hub.ConnectSpoke().Hub.Id);
+        }
+        finally
+        {
+            hub.Stop();
+        }
+    }
+
+    [Fact]
+    public void SpokeMessagesReachTheHubWithTheSpokesIdAndType()
+    {
+        BlockingCollection<(int, ushort, DetailedDataType, string)> received = new();
+        HubManager hub = Loopback.StartHub(h =>
+        {
+            h.ReceiveStringData += (sender, e) => received.Add((e.Id, e.MessageType, e.DetailedDataType, e.Data));
+            h.ReceiveBinaryData += (sender, e) => received.Add((e.Id, e.MessageType, e.DetailedDataType, Convert.ToHexString(e.Data)));
+        });
+        try
+        {
+            Hub link = hub.ConnectSpoke().Hub;
+
+            link.Send(1, "text");
+            link.Send(2, [1, 2]);
+            link.BasicStringSend(DetailedDataType.JSONSerialization, 3, "\"json\"");
+            link.BasicBinarySend(DetailedDataType.UInt8, 4, [5]);
+            link.CoreSend(BasicDataType.Binary, DetailedDataType.Int8, 5, [6]);
+
+            Assert.Equal(
+                [(1, 1, DetailedDataType.PlainString, "text"), (1, 2, DetailedDataType.ByteArray, "0102"),
+                 (1, 3, DetailedDataType.JSONSerialization, "\"json\""), (1, 4, DetailedDataType.UInt8, "05"), (1, 5, DetailedDataType.Int8, "06")],
+                received.Take(5));
+        }
+        finally
+        {
+            hub.Stop();
+        }
+    }
+
+    [Fact]
+    public void HubSendsReachEverySpokeAndASpokeUnitOnlyItsOwn()
+    {
+        HubManager hub = Loopback.StartHub();
+        try
+        {
+            SpokeManager first = hub.ConnectSpoke();
+            SpokeManager second = hub.ConnectSpoke();
+            BlockingCollection<(ushort, string)> atFirst = Collect(first.Hub);
+            BlockingCollection<(ushort, string)> atSecond = Collect(second.Hub);
+
+            hub.Send(1, "all");
+            hub.Send(2, [9]);
+            hub.UnitFor(second).Send(3, "second only");
+            hub.Send(4, "end");
+
+            Assert.Equal([(1, "all"), (2, "09"), (4, "end")], atFirst.Take(3));
+            Assert.Equal([(1, "all"), (2, "09"), (3, "second only"), (4, "end")], atSecond.Take(4));
+        }
+        finally
+        {
+            hub.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task CallsAreAnsweredByTheOtherEndsTransactions()
+    {
+        ConcurrentQueue<ushort> raised = new();
+        HubManager hub = Loopback.StartHub(h =>
+        {
+            h.RegisterAtomicTransaction(new Upper());
+            h.RegisterAtomicTransaction(new Mirror());
+            h.ReceiveStringData += (sender, e) => raised.Enqueue(e.MessageType);
+            h.ReceiveBinaryData += (sender, e) => raised.Enqueue(e.MessageType);
+        });
+        try
+        {
+            SpokeManager spoke = hub.ConnectSpoke();
+
+            Assert.Equal("ABC", new DataSender<string, string>(spoke.Hub, ObjectCommunicationStyle.JSON).Call(100, "abc"));
+            Assert.Equal("DEF", await new DataSender<string, string>(spoke.Hub).CallAsync(100, "def"));
+            Assert.Equal(new Point { X = 2, Y = 1 }, new DataSender<Point, Point>(spoke.Hub, ObjectCommunicationStyle.Binary).Call(101, new Point { X = 1, Y = 2 }));
+            // A registered MessageType is answered by its transaction, not raised as a receive event.
+            Assert.Empty(raised);
+
+            // The other way round, under a message type the hub has not registered.
+            spoke.Hub.RegisterAtomicTransaction(new Upper(102));
+            Assert.Equal("XYZ", new DataSender<string, string>(hub.UnitFor(spoke)).Call(102, "xyz"));
+        }
+        finally
+        {
+            hub.Stop();
+        }
+    }
+
+    [Fact]
+    public void RegistrationRefusesAClassNotDerivedFromAtomicTransactionBase()
+    {
+        Assert.Throws<ArgumentException>(() => new HubManager(0).RegisterAtomicTransaction(new NotATransaction()));
+        Assert.Throws<ArgumentException>(() => new BIDCommunicationsUnitBase("unit").RegisterAtomicTransaction(new NotATransaction()));
+    }
+
+    private static BlockingCollection<(ushort, string)> Collect(BIDCommunicationsUnitBase unit)
+    {
+        BlockingCollection<(ushort, string)> received = new();
+        unit.ReceiveStringData += (sender, e) => received.Add((e.MessageType, e.Data));
+        unit.ReceiveBinaryData += (sender, e) => received.Add((e.MessageType, Convert.ToHexString(e.Data)));
+        return received;
     }
 }

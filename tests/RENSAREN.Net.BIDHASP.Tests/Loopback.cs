@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using RENSAREN.Net.BIDHASP.Hub;
@@ -32,6 +33,20 @@ internal static class Loopback
         return tcs.Task.Result;
     }
 
+    /// <summary>
+    /// The next count items, each waited for no longer than Timeout.
+    /// </summary>
+    public static List<T> Take<T>(this BlockingCollection<T> items, int count)
+    {
+        List<T> taken = [];
+        for (int i = 0; i < count; i++)
+        {
+            Assert.True(items.TryTake(out T? item, Timeout), $"Timed out waiting for item {i + 1} of {count}.");
+            taken.Add(item!);
+        }
+        return taken;
+    }
+
     public static HubManager StartHub(Action<HubManager>? beforeStart = null)
     {
         HubManager hub = new(FreePort());
@@ -64,4 +79,13 @@ internal static class Loopback
             return hub.SpokeUnits.Single(unit => unit.Id == spoke.Hub.Id);
         }
     }
+}
+
+/// <summary>
+/// A value type that is neither primitive nor string, sent as JSON or through the binary serializer.
+/// </summary>
+public sealed record Point
+{
+    public int X { get; set; }
+    public int Y { get; set; }
 }
