@@ -91,9 +91,8 @@ public class TypedValueTests(ConnectedSpoke link) : IClassFixture<ConnectedSpoke
         {
             new DataSender<T>(link.Spoke.Hub, style).Send(7, value);
 
-            DataReceiver<T> receiver = received.Wait() is ReceiveStringEventArgs text
-                ? new DataReceiver<T>(text)
-                : new DataReceiver<T>((ReceiveBinaryEventArgs)received.Task.Result);
+            EventArgs args = received.Wait();
+            DataReceiver<T> receiver = args is ReceiveStringEventArgs text ? new(text) : new((ReceiveBinaryEventArgs)args);
             Assert.Equal(7, receiver.MessageType);
             return receiver.Data!;
         }
