@@ -47,8 +47,9 @@ namespace RENSAREN.Net.BIDHASP.Core
             try
             {
 
-                // Anything other than JSON style, including primitive T, waits for a binary reply.
-                if (ObjectStyle == ObjectCommunicationStyle.JSON)
+                // The other end answers a String request in JSON style and any other in Binary
+                // style, so wait on the basic type that DataSender<R> picks for that style.
+                if (new DataSender<R>(Unit, BasicDataType == BasicDataType.String ? ObjectCommunicationStyle.JSON : ObjectCommunicationStyle.Binary).BasicDataType == BasicDataType.String)
                 {
                     var tcs = new TaskCompletionSource<ReceiveStringEventArgs>();
 

@@ -21,6 +21,16 @@ public class HubSpokeTests
         public override Point Function(Point parameters) => new() { X = parameters.Y, Y = parameters.X };
     }
 
+    private sealed class Length() : AtomicTransactionBase<string, int>(103, "length")
+    {
+        public override int Function(string parameters) => parameters.Length;
+    }
+
+    private sealed class Label() : AtomicTransactionBase<int, string>(104, "label")
+    {
+        public override string Function(int parameters) => "n" + parameters;
+    }
+
     private sealed class NotATransaction : List<int>, IAtomicTransaction
     {
         public string Name => "not a transaction";
@@ -181,6 +191,8 @@ public class HubSpokeTests
         {
             h.RegisterAtomicTransaction(new Upper());
             h.RegisterAtomicTransaction(new Mirror());
+            h.RegisterAtomicTransaction(new Length());
+            h.RegisterAtomicTransaction(new Label());
             h.ReceiveStringData += (sender, e) => raised.Enqueue(e.MessageType);
             h.ReceiveBinaryData += (sender, e) => raised.Enqueue(e.MessageType);
         });
@@ -191,6 +203,9 @@ public class HubSpokeTests
             Assert.Equal("ABC", new DataSender<string, string>(spoke.Hub, ObjectCommunicationStyle.JSON).Call(100, "abc"));
             Assert.Equal("DEF", await new DataSender<string, string>(spoke.Hub).CallAsync(100, "def"));
             Assert.Equal(new Point { X = 2, Y = 1 }, new DataSender<Point, Point>(spoke.Hub, ObjectCommunicationStyle.Binary).Call(101, new Point { X = 1, Y = 2 }));
+            // The reply's basic type follows R and the request's, not the caller's style alone.
+            Assert.Equal(4, new DataSender<string, int>(spoke.Hub).Call(103, "abcd"));
+            Assert.Equal("n7", new DataSender<int, string>(spoke.Hub, ObjectCommunicationStyle.Binary).Call(104, 7));
             // A registered MessageType is answered by its transaction, not raised as a receive event.
             Assert.Empty(raised);
 
