@@ -27,6 +27,8 @@ public abstract class AtomicTransactionBase<P, R> : IAtomicTransaction
     /// </summary>
     public void Respond(BIDCommunicationsUnitBase unitBase, TransactedData transactedData)
     {
+        // The unit that received the request, for Function to use while it runs.
+        UnitBase = unitBase;
         DataReceiver<P>? incommingMessage = null;
         DataSender<R>? outGoingMessage = null;
 

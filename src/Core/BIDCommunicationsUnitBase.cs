@@ -90,10 +90,15 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
 
     public virtual void RegisterAtomicTransaction(IAtomicTransaction transaction)
     {
-        // Only the direct base type is checked: a transaction two levels below
-        // AtomicTransactionBase, or a non-generic base, fails here (GetGenericTypeDefinition
-        // throws on a non-generic base).
-        if (transaction.GetType().BaseType!.GetGenericTypeDefinition().Name.Split('`')[0].Equals(BASE_ATOMIC_TXN_TYPE))
+        // Every base type up the chain is checked, so a transaction two levels below
+        // AtomicTransactionBase is accepted, and a non-generic base is passed over.
+        Type? baseType = transaction.GetType().BaseType;
+        while (baseType != null && !(baseType.IsGenericType && baseType.GetGenericTypeDefinition().Name.Split('`')[0].Equals(BASE_ATOMIC_TXN_TYPE)))
+        {
+            baseType = baseType.BaseType;
+        }
+
+        if (baseType != null)
         {
             (atIdLookup)[transaction.MessageType] = transaction;        //Lookup by message type.
             (atNameLookup)[transaction.Name] = transaction;             //Lookup by name.
@@ -384,10 +389,16 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
         {
             // NOTE: EndReceive is not guaranteed to be perfect - it can and will (based on the test harness) receive less than the physical full amount of bytes.
             int physicalBytesRead = DataPipe.EndReceive(ar);
-            // A zero-byte read means the peer closed; the loop ends here with no state change
-            // raised.
+            // A zero-byte read means the peer closed; the loop ends here and the unit turns
+            // Inactive.
             if (physicalBytesRead == 0)
             {
+                lock (stateChangeLock)
+                {
+                    State = CommunicationsUnitState.Inactive;
+                    LastException = null;
+                    OnStateChange(new StateChangeEventArgs(State, LastException));
+                }
                 return; // Connection closed.
             }
 
@@ -481,6 +492,12 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
             physicalBytesRead = DataPipe.EndReceive(ar);
             if (physicalBytesRead == 0)
             {
+                lock (stateChangeLock)
+                {
+                    State = CommunicationsUnitState.Inactive;
+                    LastException = null;
+                    OnStateChange(new StateChangeEventArgs(State, LastException));
+                }
                 return; // Connection closed.
             }
 

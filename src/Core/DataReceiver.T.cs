@@ -233,13 +233,12 @@ public class DataReceiver<T>
                 // returns another type.
                 Data = (T)ExternalBinarySerializationManager.DeserializeFromBinary(typeof(T), binaryArgs.Data);
                 break;
-            // These arrive only as string frames; in a binary frame they leave Data at default(T)
-            // without error.
+            // These arrive only as string frames, so in a binary frame they are refused, as is
+            // any other DetailedDataType.
             case DetailedDataType.PlainString:
             case DetailedDataType.JSONSerialization:
-                // Any other DetailedDataType also falls through silently with Data left at
-                // default(T).
-                break;
+            default:
+                throw new NotSupportedException("The DetailedDataType '" + binaryArgs.DetailedDataType.ToString() + "' is not supported for binary data.");
         }
     }
 

@@ -76,8 +76,8 @@ namespace RENSAREN.Net.BIDHASP.Hub
         private const string BASE_ATOMIC_TXN_TYPE = "AtomicTransactionBase";
 
         /// <summary>
-        /// Not locked: registering while a connection is being accepted can change the list while
-        /// OnConnectionAccepted loops over it.
+        /// Locked on the list itself; OnConnectionAccepted loops over a copy, so registering while
+        /// a connection is being accepted does not change the list under it.
         /// </summary>
         private List<IAtomicTransaction> hubTransactions = new List<IAtomicTransaction>();
 
@@ -93,9 +93,13 @@ namespace RENSAREN.Net.BIDHASP.Hub
         {
             // if transaction Type name not generic version equal to "AtomicTransactionBase"
             Type? transactionType = transaction.GetType();
-            // Only the direct base type is checked, so a class two levels below
-            // AtomicTransactionBase<T> is rejected.
+            // Base types that are not AtomicTransactionBase<T> are passed over, so a class two
+            // levels below it is accepted too.
             Type? basetransactionType = transactionType.BaseType;
+            while (basetransactionType != null && !(basetransactionType.IsGenericType && basetransactionType.GetGenericTypeDefinition().Name.Split('`')[0].Equals(BASE_ATOMIC_TXN_TYPE)))
+            {
+                basetransactionType = basetransactionType.BaseType;
+            }
 
             if (basetransactionType != null && basetransactionType.IsGenericType)
             {
@@ -108,7 +112,10 @@ namespace RENSAREN.Net.BIDHASP.Hub
                 // passes.
                 if (baseAtomicTxnType.Equals(BASE_ATOMIC_TXN_TYPE))
                 {
-                    hubTransactions.Add(transaction);
+                    lock (hubTransactions)
+                    {
+                        hubTransactions.Add(transaction);
+                    }
                     return;
                 }
             }
@@ -510,8 +517,8 @@ namespace RENSAREN.Net.BIDHASP.Hub
 
         protected virtual void OnConnectionAccepted(IAsyncResult ar)
         {
-            Spoke spokeUnit;
-            Socket clientSocket;
+            Spoke? spokeUnit = null;
+            Socket? clientSocket = null;
 
             #region handle connecting the new spoke by surrounding with try catch
             // AsyncState is the listening socket passed to BeginAccept.
@@ -523,15 +530,21 @@ namespace RENSAREN.Net.BIDHASP.Hub
                 // accept loop.
                 clientSocket = socket.EndAccept(ar);
 
-                // A SocketException or ObjectDisposedException past this point leaves the accepted
-                // socket open and also ends the accept loop, since both catch blocks return before
-                // re-arming.
+                // A SocketException or ObjectDisposedException past this point closes the accepted
+                // socket and its spoke in the catch blocks below.
                 spokeUnit = new Spoke(this, clientSocket);
                 WorkflowEvent(spokeUnit, SpokeWorkflowEventType.NEW);
 
                 // Transactions are registered before the channel starts, so they are in place
-                // before the first message.
-                foreach (IAtomicTransaction transaction in hubTransactions)
+                // before the first message. A copy is looped over, as a transaction can be
+                // registered meanwhile.
+                List<IAtomicTransaction> hubTransactionsCopy;
+                lock (hubTransactions)
+                {
+                    hubTransactionsCopy = [.. hubTransactions];
+                }
+
+                foreach (IAtomicTransaction transaction in hubTransactionsCopy)
                 {
                     // Register the transaction on the spoke unit
                     spokeUnit.RegisterAtomicTransaction(transaction);
@@ -561,16 +574,23 @@ namespace RENSAREN.Net.BIDHASP.Hub
             }
             catch (SocketException ex)
             {
-                // Any SocketException ends the accept loop; no further clients are accepted until
-                // Start is called again.
+                // A failing client is closed and accepting goes on; only the listener being closed
+                // (OperationAborted) ends the accept loop until Start is called again.
                 PostMessage($"SocketException occurred while accepting a connection. The socket may have been closed or an unrecoverable error occurred. Clients close for various reasons so this is a warning.", BIDHASPMessageLevel.Warning, ex);
+                spokeUnit?.Close();
+                clientSocket?.Close();
 
-                return;
+                if (ex.SocketErrorCode == SocketError.OperationAborted)
+                {
+                    return;
+                }
             }
             catch (ObjectDisposedException ex)
             {
                 Console.WriteLine($"ObjectDisposedException occurred while accepting a connection. The listening socket may have been disposed.");
                 Console.WriteLine($"Stack Trace: {ex.StackTrace}");
+                spokeUnit?.Close();
+                clientSocket?.Close();
 
                 return;
             }

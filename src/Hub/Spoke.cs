@@ -26,9 +26,9 @@ namespace RENSAREN.Net.BIDHASP.Hub
 
             Manager = manager ?? throw new ArgumentNullException("manager");
 
-            // This is the hub's own local endpoint, so every spoke on the same listener starts
-            // with the same name.
-            socketAddress = spokeSocket.LocalEndPoint.Serialize(); // Get the local endpoint address
+            // This is the spoke's own remote endpoint, so each spoke on the same listener starts
+            // with a name of its own.
+            socketAddress = spokeSocket.RemoteEndPoint.Serialize(); // Get the remote endpoint address
 
             // The string form of a SocketAddress is a raw byte dump, not a readable "host:port".
             Name = socketAddress.ToString(); // contains address and port

@@ -66,18 +66,27 @@ namespace RENSAREN.Net.BIDHASP.Spoke
             string myHostName = Dns.GetHostName();
             Socket clientSocket = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            // Only an IPv4 address is used, matching the InterNetwork socket; a host with only
-            // IPv6 addresses throws here before any connection is tried.
-            EndPoint remoteEP = new IPEndPoint(
-                Dns.GetHostAddresses(HubHostname)
-                   .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
-                   ?? throw new InvalidOperationException($"Could not resolve an IPv4 address for host '{HubHostname}'."),
-                Port);
+            try
+            {
+                // Only an IPv4 address is used, matching the InterNetwork socket; a host with only
+                // IPv6 addresses throws here before any connection is tried.
+                EndPoint remoteEP = new IPEndPoint(
+                    Dns.GetHostAddresses(HubHostname)
+                       .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
+                       ?? throw new InvalidOperationException($"Could not resolve an IPv4 address for host '{HubHostname}'."),
+                    Port);
 
-            clientSocket.Connect(remoteEP);
+                clientSocket.Connect(remoteEP);
 
-            // The channel must exist before RequestName, which sends over it.
-            APIConfigurationManager.EstablishCommunicationsChannelFromSocket(this, clientSocket, this);
+                // The channel must exist before RequestName, which sends over it.
+                APIConfigurationManager.EstablishCommunicationsChannelFromSocket(this, clientSocket, this);
+            }
+            catch
+            {
+                // A failed connect closes the socket instead of leaving it to the finalizer.
+                clientSocket.Close();
+                throw;
+            }
 
             // NOTE: The Hub establishes the actual hub-assigned ID for spokes (clients).
             // There is not an established ID for this spoke (client), yet.

@@ -11,9 +11,17 @@ using RENSAREN.Net.BIDHASP.Spoke;
 
 public class HubSpokeTests
 {
-    internal sealed class Upper(ushort messageType = 100) : AtomicTransactionBase<string, string>(messageType, "upper")
+    internal class Upper(ushort messageType = 100) : AtomicTransactionBase<string, string>(messageType, "upper")
     {
         public override string Function(string parameters) => parameters.ToUpperInvariant();
+    }
+
+    /// <summary>
+    /// Two levels below AtomicTransactionBase, and reads the unit that answers.
+    /// </summary>
+    private sealed class UpperWithUnitId() : Upper(105)
+    {
+        public override string Function(string parameters) => base.Function(parameters) + UnitBase.Id;
     }
 
     private sealed class Mirror() : AtomicTransactionBase<Point, Point>(101, "mirror")
@@ -38,6 +46,13 @@ public class HubSpokeTests
         public void Respond(BIDCommunicationsUnitBase unitBase, TransactedData transactedData) { }
     }
 
+    private sealed class PlainNotATransaction : IAtomicTransaction
+    {
+        public string Name => "plain";
+        public ushort MessageType => 9;
+        public void Respond(BIDCommunicationsUnitBase unitBase, TransactedData transactedData) { }
+    }
+
     [Fact]
     public void HubStartsOnTheConfiguredPortAndStopClosesEverySpoke()
     {
@@ -56,6 +71,12 @@ public class HubSpokeTests
             hub.Start();
             new SpokeManager().Connect();
             hub.ConnectSpoke();
+            // A client that leaves on its own is reported as it goes, and stays listed until Stop.
+            using (Socket leaving = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                leaving.Connect(IPAddress.Loopback, port);
+            }
+            Assert.True(SpinWait.SpinUntil(() => !disconnected.IsEmpty, Loopback.Timeout));
 
             Console.SetIn(new StringReader(Environment.NewLine));
             hub.WaitForExitOnConsole();
@@ -63,7 +84,7 @@ public class HubSpokeTests
             hub.WaitForListeningSocketClose();
 
             Assert.Empty(hub.SpokeUnits);
-            Assert.Equal(2, disconnected.Distinct().Count());
+            Assert.Equal(3, disconnected.Distinct().Count());
             using Socket late = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             Assert.Throws<SocketException>(() => late.Connect(IPAddress.Loopback, port));
         }
@@ -79,10 +100,19 @@ public class HubSpokeTests
     {
         ConcurrentQueue<SpokeWorkflowEventType> workflow = new();
         ConcurrentQueue<string> hubMessages = new();
+        int registeredMeanwhile = 0;
         HubManager hub = Loopback.StartHub(h =>
         {
             h.RegisterAtomicTransaction(new Upper());
-            h.SpokeWorkflowEvent += (sender, e) => workflow.Enqueue(e.EventType);
+            h.SpokeWorkflowEvent += (sender, e) =>
+            {
+                workflow.Enqueue(e.EventType);
+                // Registered while the first spoke is being accepted: handed to the second only.
+                if (e.EventType == SpokeWorkflowEventType.REGISTER_ATOMIC_TXN && Interlocked.Exchange(ref registeredMeanwhile, 1) == 0)
+                {
+                    h.RegisterAtomicTransaction(new Length());
+                }
+            };
             h.MessagePosted += (sender, e) => hubMessages.Enqueue(e.Message);
         });
         try
@@ -99,6 +129,7 @@ public class HubSpokeTests
             Assert.Equal(
                 [SpokeWorkflowEventType.NEW, SpokeWorkflowEventType.REGISTER_ATOMIC_TXN, SpokeWorkflowEventType.CONNECTED, SpokeWorkflowEventType.ASSIGNED_ID],
                 workflow.Take(4));
+            Assert.Equal(3, workflow.Count(type => type == SpokeWorkflowEventType.REGISTER_ATOMIC_TXN));
             // The units' diagnostics reach their managers.
             Assert.Contains(hubMessages, m => m.Contains("Spoke") && m.Contains("Changed state to Connected"));
             Assert.Contains(spokeMessages, m => m.Contains("Changed state to Connected"));
@@ -193,6 +224,7 @@ public class HubSpokeTests
             h.RegisterAtomicTransaction(new Mirror());
             h.RegisterAtomicTransaction(new Length());
             h.RegisterAtomicTransaction(new Label());
+            h.RegisterAtomicTransaction(new UpperWithUnitId());
             h.ReceiveStringData += (sender, e) => raised.Enqueue(e.MessageType);
             h.ReceiveBinaryData += (sender, e) => raised.Enqueue(e.MessageType);
         });
@@ -206,6 +238,8 @@ public class HubSpokeTests
             // The reply's basic type follows R and the request's, not the caller's style alone.
             Assert.Equal(4, new DataSender<string, int>(spoke.Hub).Call(103, "abcd"));
             Assert.Equal("n7", new DataSender<int, string>(spoke.Hub, ObjectCommunicationStyle.Binary).Call(104, 7));
+            // A subclass two levels down is registered too, and its Function sees the answering unit.
+            Assert.Equal("ABC1", new DataSender<string, string>(spoke.Hub).Call(105, "abc"));
             // A registered MessageType is answered by its transaction, not raised as a receive event.
             Assert.Empty(raised);
 
@@ -224,6 +258,7 @@ public class HubSpokeTests
     {
         Assert.Throws<ArgumentException>(() => new HubManager(0).RegisterAtomicTransaction(new NotATransaction()));
         Assert.Throws<ArgumentException>(() => new BIDCommunicationsUnitBase("unit").RegisterAtomicTransaction(new NotATransaction()));
+        Assert.Throws<ArgumentException>(() => new BIDCommunicationsUnitBase("unit").RegisterAtomicTransaction(new PlainNotATransaction()));
     }
 
     private static BlockingCollection<(ushort, string)> Collect(BIDCommunicationsUnitBase unit)
