@@ -88,17 +88,29 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
         }
     }
 
-    public virtual void RegisterAtomicTransaction(IAtomicTransaction transaction)
+    /// <summary>
+    /// Every base type up the chain is checked, so a transaction two levels below
+    /// AtomicTransactionBase is accepted, and a non-generic base is passed over. HubManager uses
+    /// this check too, so every unit accepts the transactions a hub hands on.
+    /// </summary>
+    internal static bool ExtendsAtomicTransactionBase(IAtomicTransaction transaction)
     {
-        // Every base type up the chain is checked, so a transaction two levels below
-        // AtomicTransactionBase is accepted, and a non-generic base is passed over.
         Type? baseType = transaction.GetType().BaseType;
+
+        // A generic type name carries an arity suffix, e.g. "AtomicTransactionBase`2"; the part
+        // before the backtick is compared by simple name, so any generic type with this name in
+        // any namespace passes.
         while (baseType != null && !(baseType.IsGenericType && baseType.GetGenericTypeDefinition().Name.Split('`')[0].Equals(BASE_ATOMIC_TXN_TYPE)))
         {
             baseType = baseType.BaseType;
         }
 
-        if (baseType != null)
+        return baseType != null;
+    }
+
+    public virtual void RegisterAtomicTransaction(IAtomicTransaction transaction)
+    {
+        if (ExtendsAtomicTransactionBase(transaction))
         {
             (atIdLookup)[transaction.MessageType] = transaction;        //Lookup by message type.
             (atNameLookup)[transaction.Name] = transaction;             //Lookup by name.

@@ -73,8 +73,6 @@ namespace RENSAREN.Net.BIDHASP.Hub
         private int nextSpokeId = 1;
         private Socket? listeningSocket = null;
 
-        private const string BASE_ATOMIC_TXN_TYPE = "AtomicTransactionBase";
-
         /// <summary>
         /// Locked on the list itself; OnConnectionAccepted loops over a copy, so registering while
         /// a connection is being accepted does not change the list under it.
@@ -91,33 +89,14 @@ namespace RENSAREN.Net.BIDHASP.Hub
         /// </exception>
         public virtual void RegisterAtomicTransaction(IAtomicTransaction transaction)
         {
-            // if transaction Type name not generic version equal to "AtomicTransactionBase"
-            Type? transactionType = transaction.GetType();
-            // Base types that are not AtomicTransactionBase<T> are passed over, so a class two
-            // levels below it is accepted too.
-            Type? basetransactionType = transactionType.BaseType;
-            while (basetransactionType != null && !(basetransactionType.IsGenericType && basetransactionType.GetGenericTypeDefinition().Name.Split('`')[0].Equals(BASE_ATOMIC_TXN_TYPE)))
+            // The same check as a unit's, so every spoke accepts the transactions handed to it.
+            if (BIDCommunicationsUnitBase.ExtendsAtomicTransactionBase(transaction))
             {
-                basetransactionType = basetransactionType.BaseType;
-            }
-
-            if (basetransactionType != null && basetransactionType.IsGenericType)
-            {
-                // A generic type name carries an arity suffix, e.g. "AtomicTransactionBase`1"; the
-                // part before the backtick is what gets compared.
-                string? genericTransactionTypeName = basetransactionType.GetGenericTypeDefinition().Name;
-                string? baseAtomicTxnType = genericTransactionTypeName.Split('`')[0];
-
-                // The check is by simple name, so any generic type with this name in any namespace
-                // passes.
-                if (baseAtomicTxnType.Equals(BASE_ATOMIC_TXN_TYPE))
+                lock (hubTransactions)
                 {
-                    lock (hubTransactions)
-                    {
-                        hubTransactions.Add(transaction);
-                    }
-                    return;
+                    hubTransactions.Add(transaction);
                 }
+                return;
             }
 
             // otherwise fail
