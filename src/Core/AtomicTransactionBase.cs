@@ -29,8 +29,8 @@ public abstract class AtomicTransactionBase<P, R> : IAtomicTransaction
     {
         // The unit that received the request, for Function to use while it runs.
         UnitBase = unitBase;
-        DataReceiver<P>? incommingMessage = null;
-        DataSender<R>? outGoingMessage = null;
+        DataReceiver<P>? incomingMessage = null;
+        DataSender<R>? outgoingMessage = null;
 
         if (transactedData.BasicDataType == BasicDataType.String)
         {
@@ -39,13 +39,13 @@ public abstract class AtomicTransactionBase<P, R> : IAtomicTransaction
 
             // The receiver is built from this transaction's MessageType rather than from the
             // frame's, which is the same value after the lookup.
-            incommingMessage = new DataReceiver<P>(new ReceiveStringEventArgs(transactedData.Id, MessageType, transactedData.DetailedDataType, stringInfo));
-            outGoingMessage = new DataSender<R>(unitBase, ObjectCommunicationStyle.JSON);
+            incomingMessage = new DataReceiver<P>(new ReceiveStringEventArgs(transactedData.Id, MessageType, transactedData.DetailedDataType, stringInfo));
+            outgoingMessage = new DataSender<R>(unitBase, ObjectCommunicationStyle.JSON);
         }
         else if (transactedData.BasicDataType == BasicDataType.Binary)
         {
-            incommingMessage = new DataReceiver<P>(new ReceiveBinaryEventArgs(transactedData.Id, MessageType, transactedData.DetailedDataType, transactedData.Data));
-            outGoingMessage = new DataSender<R>(unitBase, ObjectCommunicationStyle.Binary);
+            incomingMessage = new DataReceiver<P>(new ReceiveBinaryEventArgs(transactedData.Id, MessageType, transactedData.DetailedDataType, transactedData.Data));
+            outgoingMessage = new DataSender<R>(unitBase, ObjectCommunicationStyle.Binary);
         }
         else
         {
@@ -53,8 +53,8 @@ public abstract class AtomicTransactionBase<P, R> : IAtomicTransaction
         }
 
         // Call the derived class function.
-        var response = Function(incommingMessage.Data!);
+        var response = Function(incomingMessage.Data!);
         // A null response is passed on to the sender as is.
-        outGoingMessage.Send(MessageType, response!);
+        outgoingMessage.Send(MessageType, response!);
     }
 }

@@ -31,10 +31,10 @@ namespace RENSAREN.Net.BIDHASP.Core
         public  abstract void Send(byte[] bytes);
 
         /// <summary>
-        /// Reads up to headerSize bytes starting at offset. Fewer bytes may arrive, so callers must
+        /// Reads up to size bytes starting at offset. Fewer bytes may arrive, so callers must
         /// check what EndReceive returns.
         /// </summary>
-        public abstract IAsyncResult BeginReceive(byte[] buffer, int v, int headerSize, Action<IAsyncResult> onHeaderReceived, object state);
+        public abstract IAsyncResult BeginReceive(byte[] buffer, int offset, int size, Action<IAsyncResult> callback, object state);
 
         public abstract int EndReceive(IAsyncResult ar);
 
@@ -65,7 +65,7 @@ namespace RENSAREN.Net.BIDHASP.Core
 
         }
 
-        public override IAsyncResult BeginReceive(byte[] buffer, int offset, int headerSize, Action<IAsyncResult> onHeaderReceived, object state)
+        public override IAsyncResult BeginReceive(byte[] buffer, int offset, int size, Action<IAsyncResult> callback, object state)
         {
             if (_socket == null)
                 throw new InvalidOperationException("The socket is not initialized.");
@@ -73,7 +73,7 @@ namespace RENSAREN.Net.BIDHASP.Core
             if (!_socket.Connected)
                 throw new InvalidOperationException("The socket is not connected.");
 
-            return _socket.BeginReceive(buffer, offset, headerSize, SocketFlags.None, new AsyncCallback(onHeaderReceived), state);
+            return _socket.BeginReceive(buffer, offset, size, SocketFlags.None, new AsyncCallback(callback), state);
         }
 
         public override int EndReceive(IAsyncResult ar)
@@ -128,7 +128,7 @@ namespace RENSAREN.Net.BIDHASP.Core
             stream.Flush();
         }
 
-        public override IAsyncResult BeginReceive(byte[] buffer, int offset, int headerSize, Action<IAsyncResult> onHeaderReceived, object state)
+        public override IAsyncResult BeginReceive(byte[] buffer, int offset, int size, Action<IAsyncResult> callback, object state)
         {
             if (stream == null)
                 throw new InvalidOperationException("The socket is not initialized.");
@@ -136,7 +136,7 @@ namespace RENSAREN.Net.BIDHASP.Core
             if (!Connected)
                 throw new InvalidOperationException("The socket is not connected.");
 
-            return stream.BeginRead(buffer, offset, headerSize, new AsyncCallback(onHeaderReceived), state);
+            return stream.BeginRead(buffer, offset, size, new AsyncCallback(callback), state);
         }
         public override int EndReceive(IAsyncResult ar)
         {
