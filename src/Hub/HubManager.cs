@@ -21,12 +21,12 @@ namespace RENSAREN.Net.BIDHASP.Hub
         /// The hub is always 0 and spoke ids start at 1 (nextSpokeId), so a spoke can never take
         /// the hub's id.
         /// </summary>
-        private const int ID = 0;
+        private const int ID = BIDCommunicationsUnitBase.HUB_ID;
         /// <summary>
-        /// Marks a spoke that is connected but has not yet sent RequestName; it must match the -2
-        /// the client sets in Hub.Connect.
+        /// Marks a spoke that is connected but has not yet sent RequestName; it is the
+        /// CONTROL_MSG_ID the client sets in Hub.Connect.
         /// </summary>
-        private const int ID_NOT_ASSIGNED = -2;
+        private const int ID_NOT_ASSIGNED = BIDCommunicationsUnitBase.CONTROL_MSG_ID;
 
         /// <summary>
         /// Falls back to the configured port when none is given.

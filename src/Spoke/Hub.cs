@@ -4,8 +4,6 @@ using RENSAREN.Net.BIDHASP.Core;
 
 namespace RENSAREN.Net.BIDHASP.Spoke
 {
-    using RENSAREN.Net.BIDHASP.Core;
-
     /// <summary>
     /// Class Hub
     /// </summary>
@@ -91,7 +89,7 @@ namespace RENSAREN.Net.BIDHASP.Spoke
             // NOTE: The Hub establishes the actual hub-assigned ID for spokes (clients).
             // There is not an established ID for this spoke (client), yet.
             // declare this, so that the established id method will have something to work with.
-            Id = -2;
+            Id = CONTROL_MSG_ID;
 
             // Haven't yet asserted a name, so do that now.
             // but to do so we need an ID
@@ -129,7 +127,7 @@ namespace RENSAREN.Net.BIDHASP.Spoke
         {
             // if we are setting Id ==-2, state of connection is that we are waiting
             // for ID assignment
-            if (Id == -2 && e.DetailedDataType == DetailedDataType.AssignId)
+            if (Id == CONTROL_MSG_ID && e.DetailedDataType == DetailedDataType.AssignId)
             {
                 // expect the new Id value
                 Id = BitConverter.ToInt32(e.Data, 0);
