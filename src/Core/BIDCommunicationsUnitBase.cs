@@ -112,8 +112,8 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
     {
         if (ExtendsAtomicTransactionBase(transaction))
         {
-            (atIdLookup)[transaction.MessageType] = transaction;        //Lookup by message type.
-            (atNameLookup)[transaction.Name] = transaction;             //Lookup by name.
+            atIdLookup[transaction.MessageType] = transaction;        //Lookup by message type.
+            atNameLookup[transaction.Name] = transaction;             //Lookup by name.
         }
         else
         {
@@ -249,7 +249,7 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
             TransactedData theData = new()
             {
                 Id = Id,
-                MessageType = (int)HUB_ID,
+                MessageType = HUB_ID,
                 BasicDataType = BasicDataType.Binary,
                 DetailedDataType = DetailedDataType.AssignId,
                 PacketSize = (uint)bytes.Length,
@@ -278,7 +278,7 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
             TransactedData theData = new()
             {
                 Id = Id,
-                MessageType = (int)HUB_ID,
+                MessageType = HUB_ID,
                 BasicDataType = BasicDataType.String,
                 DetailedDataType = DetailedDataType.RequestName,
                 PacketSize = (uint)bytes.Length,
@@ -367,7 +367,7 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
         // A registered MessageType consumes the frame: the Receive events are not raised for it.
         if (atIdLookup.TryGetValue(transactedData.MessageType, out var transaction))
         {
-            (transaction).Respond(this, transactedData);
+            transaction.Respond(this, transactedData);
             rv = true;
         }
 
@@ -524,7 +524,7 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
                 if (state.BytesReceived >= state.Buffer!.Length)
                 {
                     // Grow the buffer as data arrives, never beyond the announced payload size.
-                    byte[] grown = new byte[(int)Math.Min((long)state.Buffer.Length * 2, (long)payloadSize)];
+                    byte[] grown = new byte[(int)Math.Min((long)state.Buffer.Length * 2, payloadSize)];
                     Array.Copy(state.Buffer, 0, grown, 0, state.BytesReceived);
                     state.Buffer = grown;
                 }

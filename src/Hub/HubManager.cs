@@ -238,7 +238,7 @@ namespace RENSAREN.Net.BIDHASP.Hub
 
         public virtual void PostMessage(string message, BIDHASPMessageLevel level = BIDHASPMessageLevel.Information, Exception? ex = null)
         {
-            OnMessagePosted(new BIDHASPMessageEventArgs(level, message, ex));;
+            OnMessagePosted(new BIDHASPMessageEventArgs(level, message, ex));
         }
 
         /// <summary>
