@@ -34,8 +34,7 @@ public abstract class AtomicTransactionBase<P, R> : IAtomicTransaction
 
         if (transactedData.BasicDataType == BasicDataType.String)
         {
-            Byte[]? bytes = transactedData.Data;
-            String? stringInfo = Encoding.UTF8.GetString(bytes);
+            string stringInfo = Encoding.UTF8.GetString(transactedData.Data);
 
             // The receiver is built from this transaction's MessageType rather than from the
             // frame's, which is the same value after the lookup.

@@ -163,23 +163,18 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
             throw new ArgumentNullException(nameof(bytes), "Bytes cannot be null.");
         }
 
-        using (MemoryStream ms = new())
+        // Using the TransactedData type to pack the information in the message frame.
+        TransactedData theData = new()
         {
-            using BinaryWriter bw = new(ms);
-
-            // Using the TransactedData type to pack the information in the message frame.
-            TransactedData theData = new()
-            {
-                Id = Id,
-                MessageType = messageType,
-                BasicDataType = bdt,
-                DetailedDataType = ddt,
-                PacketSize = (uint)bytes.Length,
-                Data = bytes
-            };
-            // NOTE: Pipe has to be validated before message request!
-            DataPipe!.Send(theData.ToByteArray());
-        }
+            Id = Id,
+            MessageType = messageType,
+            BasicDataType = bdt,
+            DetailedDataType = ddt,
+            PacketSize = (uint)bytes.Length,
+            Data = bytes
+        };
+        // NOTE: Pipe has to be validated before message request!
+        DataPipe!.Send(theData.ToByteArray());
     }
 
     // NOTE: This is the specific implementation call that utilizes the serialization support in the ObjectCommunication class.
@@ -214,23 +209,18 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
     {
         Byte[]? bytes = Encoding.UTF8.GetBytes(stringInfo);
 
-        using (MemoryStream ms = new())
+        // Using the TransactedData type to pack the information in the message frame.
+        TransactedData theData = new()
         {
-            using BinaryWriter bw = new(ms);
-
-            // Using the TransactedData type to pack the information in the message frame.
-            TransactedData theData = new()
-            {
-                Id = Id,
-                MessageType = messageType,
-                BasicDataType = BasicDataType.String,
-                DetailedDataType = DetailedDataType.PlainString,
-                PacketSize = (uint)bytes.Length,
-                Data = bytes
-            };
-            // NOTE: Pipe has to be validated before message request!
-            DataPipe!.Send(theData.ToByteArray());
-        }
+            Id = Id,
+            MessageType = messageType,
+            BasicDataType = BasicDataType.String,
+            DetailedDataType = DetailedDataType.PlainString,
+            PacketSize = (uint)bytes.Length,
+            Data = bytes
+        };
+        // NOTE: Pipe has to be validated before message request!
+        DataPipe!.Send(theData.ToByteArray());
     }
 
     /// <summary>
@@ -241,23 +231,18 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
     {
         Byte[]? bytes = BitConverter.GetBytes(assignedId);
 
-        using (MemoryStream ms = new())
+        // Using the TransactedData type to pack the information in the message frame.
+        TransactedData theData = new()
         {
-            using BinaryWriter bw = new(ms);
-
-            // Using the TransactedData type to pack the information in the message frame.
-            TransactedData theData = new()
-            {
-                Id = Id,
-                MessageType = HUB_ID,
-                BasicDataType = BasicDataType.Binary,
-                DetailedDataType = DetailedDataType.AssignId,
-                PacketSize = (uint)bytes.Length,
-                Data = bytes
-            };
-            // NOTE: Pipe has to be validated before message request!
-            DataPipe!.Send(theData.ToByteArray());
-        }
+            Id = Id,
+            MessageType = HUB_ID,
+            BasicDataType = BasicDataType.Binary,
+            DetailedDataType = DetailedDataType.AssignId,
+            PacketSize = (uint)bytes.Length,
+            Data = bytes
+        };
+        // NOTE: Pipe has to be validated before message request!
+        DataPipe!.Send(theData.ToByteArray());
     }
 
     /// <summary>
@@ -270,23 +255,18 @@ public class BIDCommunicationsUnitBase : IBIDCommunicationUnit, ICanPostMessages
         // Gives the DataPipe a moment to settle and configure the receiving ends.
         Thread.Sleep(SETTLE_TIME);
 
-        using (MemoryStream ms = new())
+        // Using the TransactedData type to pack the information in the message frame.
+        TransactedData theData = new()
         {
-            using BinaryWriter bw = new(ms);
-
-            // Using the TransactedData type to pack the information in the message frame.
-            TransactedData theData = new()
-            {
-                Id = Id,
-                MessageType = HUB_ID,
-                BasicDataType = BasicDataType.String,
-                DetailedDataType = DetailedDataType.RequestName,
-                PacketSize = (uint)bytes.Length,
-                Data = bytes
-            };
-            // NOTE: Pipe has to be validated before message request!
-            DataPipe!.Send(theData.ToByteArray());
-        }
+            Id = Id,
+            MessageType = HUB_ID,
+            BasicDataType = BasicDataType.String,
+            DetailedDataType = DetailedDataType.RequestName,
+            PacketSize = (uint)bytes.Length,
+            Data = bytes
+        };
+        // NOTE: Pipe has to be validated before message request!
+        DataPipe!.Send(theData.ToByteArray());
     }
 
     // Basic event support handlers. Currently very simple in an attempt to minimize failure points.

@@ -44,9 +44,8 @@ public class DataReceiver<T>
                 Data = (T)(object)strArgs.Data;
                 break;
             case DetailedDataType.JSONSerialization:
-                string jsonData = (string)strArgs.Data;
                 // May yield default(T), e.g. for a "null" payload.
-                Data = JsonConvert.DeserializeObject<T>(jsonData);
+                Data = JsonConvert.DeserializeObject<T>(strArgs.Data);
                 break;
             default:
                 throw new NotSupportedException("The DetailedDataType '" + strArgs.DetailedDataType.ToString() + "' is not supported for string data.");

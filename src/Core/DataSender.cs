@@ -23,23 +23,23 @@ namespace RENSAREN.Net.BIDHASP.Core
             switch(DetailedDataType)
             {
                 case DetailedDataType.ByteArray: Unit.Send(messageType, (byte[])(object)item); break;
-                case DetailedDataType.Int8: byte[] tbytei8 = new byte[] { (byte)((sbyte)(object)item) }; Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytei8); break;
-                case DetailedDataType.UInt8: byte[] tbytec8 = new byte[] { (byte)(object)item }; Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytec8); break;
+                case DetailedDataType.Int8: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, new byte[] { (byte)(sbyte)(object)item }); break;
+                case DetailedDataType.UInt8: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, new byte[] { (byte)(object)item }); break;
                 // BitConverter uses the machine's byte order, so both ends must share endianness.
                 // A short becomes 2 bytes, for example 258 becomes 02 01 on little-endian.
-                case DetailedDataType.Int16: byte[] tbytei16 = BitConverter.GetBytes((short)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytei16); break;
-                case DetailedDataType.UInt16: byte[] tbyteu16 = BitConverter.GetBytes((ushort)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbyteu16); break;
-                case DetailedDataType.Int32: byte[] tbytei32 = BitConverter.GetBytes((int)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytei32); break;
-                case DetailedDataType.UInt32: byte[] tbyteu32 = BitConverter.GetBytes((uint)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbyteu32); break;
-                case DetailedDataType.Int64: byte[] tbytei64 = BitConverter.GetBytes((long)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytei64); break;
-                case DetailedDataType.UInt64: byte[] tbyteu64 = BitConverter.GetBytes((ulong)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbyteu64); break;
-                case DetailedDataType.Float: byte[] tbytef = BitConverter.GetBytes((float)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytef); break;
-                case DetailedDataType.Double: byte[] tbyted = BitConverter.GetBytes((double)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbyted); break;
+                case DetailedDataType.Int16: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((short)(object)item)); break;
+                case DetailedDataType.UInt16: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((ushort)(object)item)); break;
+                case DetailedDataType.Int32: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((int)(object)item)); break;
+                case DetailedDataType.UInt32: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((uint)(object)item)); break;
+                case DetailedDataType.Int64: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((long)(object)item)); break;
+                case DetailedDataType.UInt64: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((ulong)(object)item)); break;
+                case DetailedDataType.Float: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((float)(object)item)); break;
+                case DetailedDataType.Double: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((double)(object)item)); break;
                 // A bool becomes a single byte, 1 or 0.
-                case DetailedDataType.Boolean: byte[] tbyteb = BitConverter.GetBytes((bool)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbyteb); break;
+                case DetailedDataType.Boolean: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((bool)(object)item)); break;
                 // A char is sent as its 2-byte UTF-16 code unit.
-                case DetailedDataType.Character: byte[] tbytechar = BitConverter.GetBytes((char)(object)item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytechar); break;
-                case DetailedDataType.PlainString: string s = (string)(object)item; Unit.Send(messageType, s); break;
+                case DetailedDataType.Character: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes((char)(object)item)); break;
+                case DetailedDataType.PlainString: Unit.Send(messageType, (string)(object)item); break;
                 case DetailedDataType.Decimal:
                     // GetBits returns four 32-bit ints: low, mid and high mantissa words, then the
                     // sign and scale flags. They are packed in that order into 16 bytes.
@@ -51,12 +51,11 @@ namespace RENSAREN.Net.BIDHASP.Core
                     break;
                 // Only Ticks is sent, so DateTime.Kind is not carried. A UTC and a local time with
                 // equal ticks arrive identical.
-                case DetailedDataType.DateTime: DateTime dt = (DateTime)(object)item; byte[] tbytedt =BitConverter.GetBytes(dt.Ticks); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbytedt); break;
+                case DetailedDataType.DateTime: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, BitConverter.GetBytes(((DateTime)(object)item).Ticks)); break;
                 // The JSON goes through BasicStringSend with the JSONSerialization tag, so the
                 // receiver can tell it from a plain string.
-                case DetailedDataType.JSONSerialization: var jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(item);
-                    Unit.BasicStringSend(DetailedDataType, messageType, jsonString); break;
-                case DetailedDataType.BinarySerialization: var tbin = ExternalBinarySerializationManager.SerializeToBinary(typeof(T), item); Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, tbin); break;
+                case DetailedDataType.JSONSerialization: Unit.BasicStringSend(DetailedDataType, messageType, JsonConvert.SerializeObject(item)); break;
+                case DetailedDataType.BinarySerialization: Unit.CoreSend(BasicDataType.Binary, DetailedDataType, messageType, ExternalBinarySerializationManager.SerializeToBinary(typeof(T), item)); break;
             }
         }
         /// <summary>

@@ -250,9 +250,8 @@ namespace RENSAREN.Net.BIDHASP.Hub
         /// <param name="bytes">The bytes.</param>
         public virtual void CoreSend(BasicDataType bdt, DetailedDataType ddt, ushort messageType, byte[] bytes)
         {
-            // Failures are collected but never rethrown, so a send to one spoke failing does not
-            // stop the send to the rest.
-            List<Exception> exceptions = [];
+            // Failures are reported, not rethrown, so a send to one spoke failing does not stop
+            // the send to the rest.
             // The send to every spoke runs under the list lock, so a slow spoke delays accepts and
             // removals.
             lock (SpokeUnits)
@@ -269,7 +268,6 @@ namespace RENSAREN.Net.BIDHASP.Hub
                         Console.WriteLine($"Exception occurred while writing to spoke unit {spokeUnit.Name}: {ex.Message}");
                         Console.WriteLine($"Stack Trace: {ex.StackTrace}");
                         PostMessage($"Exception occurred while writing binary data to spoke unit {spokeUnit.Name}: {ex.Message}", BIDHASPMessageLevel.Error, ex);
-                        exceptions.Add(ex);
                     }
                 }
             }
@@ -428,14 +426,11 @@ namespace RENSAREN.Net.BIDHASP.Hub
         /// </summary>
         protected virtual int GetNextSpokeId()
         {
-            // The starting value is always overwritten inside the lock.
-            int nextId = ID + 1;
             lock (lockObj)
             {
                 // Post-increment: returns the current value, then advances the counter.
-                nextId = nextSpokeId++;
+                return nextSpokeId++;
             }
-            return nextId;
         }
 
         /// <summary>
